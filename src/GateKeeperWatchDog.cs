@@ -103,7 +103,7 @@ namespace Common.GateKeeper
         }
 
         /// <summary>
-        /// Adds a listener in this class's callbacklist
+        /// Checks that a listener is in this class's callbacklist, where the caller attached it,
         /// and optionally invokes all callbacks with the current status.
         /// </summary>
         /// <param name="reportInitialStatus">
@@ -125,8 +125,6 @@ namespace Common.GateKeeper
                 {
                     LicenseServerStatusChanged(this, new LicenseServerEventArgs(LastKnownLicenseServerStatus));
                 }
-
-                LicenseServerStatusChanged += LicenseServerStatusChanged;
             }
         }
 

@@ -57,7 +57,7 @@ namespace Common.GateKeeper
         /// <param name="timeOut">
         /// Time in milliseconds to wait for lock, negative value signifes infinite.
         /// </param>
-        public ReaderWriterLockManager(ReaderWriterLock readerWriterLock, LockType lockType, int timeOut)
+        public ReaderWriterLockManager(ReaderWriterLock readerWriterLock, LockType lockType, int timeOut = -1)
         {
             this.mReaderWriterLock = readerWriterLock;
             this.mLockType = lockType;
