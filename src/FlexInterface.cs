@@ -366,26 +366,26 @@ namespace Common.GateKeeper
 
 
         /// <summary>
-        /// Each OpenSubKey call opens a new key. The values are deleted through a writable handle
-        /// opened separately for each delete.
+        /// The key is opened once for reading. The values are deleted through a writable handle
+        /// opened separately for each delete. Every handle is disposed.
         /// </summary>
         private static void ClearMacroVisionCashe(Microsoft.Win32.RegistryKey hive)
         {
             //Get all value names from key path "HKEY_CURRENT_USER\SOFTWARE\FLEXlm License Manager"
-            if (hive.OpenSubKey("SOFTWARE").OpenSubKey("FLEXlm License Manager") != null &&
-                   hive.OpenSubKey("SOFTWARE").OpenSubKey("FLEXlm License Manager").ValueCount >= 1)
+            using (Microsoft.Win32.RegistryKey software = hive.OpenSubKey("SOFTWARE"))
+            using (Microsoft.Win32.RegistryKey key = software.OpenSubKey("FLEXlm License Manager"))
+            if (key != null && key.ValueCount >= 1)
             {
-                foreach (string sValueName in
-                        hive.OpenSubKey("SOFTWARE").OpenSubKey("FLEXlm License Manager").GetValueNames())
+                foreach (string sValueName in key.GetValueNames())
                 {
                     try
                     {
                         // Only these two value names are removed. Any other cached entries under
                         // the key are left in place.
                         if (sValueName == "BIOPHARM_LICENSE_FILE")
-                            hive.OpenSubKey("SOFTWARE").OpenSubKey("FLEXlm License Manager", true).DeleteValue(sValueName);
+                            using (Microsoft.Win32.RegistryKey writable = software.OpenSubKey("FLEXlm License Manager", true)) writable.DeleteValue(sValueName);
                         else if (sValueName == "MIMERA_LICENSE_FILE")
-                            hive.OpenSubKey("SOFTWARE").OpenSubKey("FLEXlm License Manager", true).DeleteValue(sValueName);
+                            using (Microsoft.Win32.RegistryKey writable = software.OpenSubKey("FLEXlm License Manager", true)) writable.DeleteValue(sValueName);
                     }
                     catch (Exception e)
                     {
@@ -393,7 +393,7 @@ namespace Common.GateKeeper
                         // the key can't be opened for writing, for example under HKLM without
                         // elevation. The loop then continues with the next value.
                         System.Console.WriteLine("Could not remove Macrovision license cache entry <" + sValueName + "> " +
-                        "from registry.\n + ", e.Message);
+                        "from registry.\n" + e.Message);
                     }
 
                 }
