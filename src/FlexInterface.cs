@@ -382,10 +382,9 @@ namespace Common.GateKeeper
                     {
                         // Only these two value names are removed. Any other cached entries under
                         // the key are left in place.
-                        if (sValueName == "BIOPHARM_LICENSE_FILE")
-                            using (Microsoft.Win32.RegistryKey writable = software.OpenSubKey("FLEXlm License Manager", true)) writable.DeleteValue(sValueName);
-                        else if (sValueName == "MIMERA_LICENSE_FILE")
-                            using (Microsoft.Win32.RegistryKey writable = software.OpenSubKey("FLEXlm License Manager", true)) writable.DeleteValue(sValueName);
+                        if (sValueName == "BIOPHARM_LICENSE_FILE" || sValueName == "MIMERA_LICENSE_FILE")
+                            using (Microsoft.Win32.RegistryKey writable = software.OpenSubKey("FLEXlm License Manager", true))
+                                writable.DeleteValue(sValueName);
                     }
                     catch (Exception e)
                     {
