@@ -25,7 +25,7 @@ namespace Common.GateKeeper
         /// Starts at LM_RESTRICTIVE. The value is stored and validated here, but no native call in
         /// this class reads it.
         /// </summary>
-        private int _myPolicy = 1;
+        private int _myPolicy = FLEX_Communicator.LM_RESTRICTIVE;
         /// <summary>
         /// Holds the license location as passed to new_job, after any "@" prefix is added.
         /// CheckOutLicense relies on it being non-empty.
@@ -111,7 +111,7 @@ namespace Common.GateKeeper
 
             // Starts as LM_ERROR_NO_SUCH_FEATURE. If no checkout is attempted (empty path, or
             // node-locked without a matching .lic line), the method throws with this code.
-            int returnCode = -5;
+            int returnCode = LM_ERROR_NO_SUCH_FEATURE;
 
 
             if (tempPath != string.Empty)

@@ -206,8 +206,8 @@ namespace Common.GateKeeper
 		/// </summary>
 		public void CheckOutLicense(string featureName, string featureVersion, int howMany)
 		{
-			// Read mode with an infinite wait (-1).
-			using (new ReaderWriterLockManager(_mReaderWriterLock, ReaderWriterLockManager.LockType.Read, -1))
+			// Read mode with an infinite wait.
+			using (new ReaderWriterLockManager(_mReaderWriterLock, ReaderWriterLockManager.LockType.Read, Timeout.Infinite))
 			{
 				// If the check-out throws, AddLicenseInfo is skipped, so only successful
 				// check-outs are recorded.
@@ -344,7 +344,7 @@ namespace Common.GateKeeper
 		/// <param name="keep">true or false</param>
 		public void CheckInLicense(string featureName, bool keep)
 		{
-			using (new ReaderWriterLockManager(_mReaderWriterLock, ReaderWriterLockManager.LockType.Read, -1))
+			using (new ReaderWriterLockManager(_mReaderWriterLock, ReaderWriterLockManager.LockType.Read, Timeout.Infinite))
 			{
 				// If the check-in throws, the record is kept, so Dispose will try to check it in
 				// again.

@@ -57,7 +57,7 @@ namespace Common.GateKeeper
         /// <param name="timeOut">
         /// Time in milliseconds to wait for lock, negative value signifes infinite.
         /// </param>
-        public ReaderWriterLockManager(ReaderWriterLock readerWriterLock, LockType lockType, int timeOut = -1)
+        public ReaderWriterLockManager(ReaderWriterLock readerWriterLock, LockType lockType, int timeOut = Timeout.Infinite)
         {
             this.mReaderWriterLock = readerWriterLock;
             this.mLockType = lockType;
