@@ -421,7 +421,7 @@ namespace Common.GateKeeper
 		private void AddLicenseInfo(string featureName)
 		{
 			// Exact, case-sensitive name match; the check keeps at most one row per feature.
-			var checkouts = _dsAllocatedFeatures.AllocatedFeatures.Select(rows => rows).Where(feature => feature.FeatureName == featureName).ToList();
+			var checkouts = _dsAllocatedFeatures.AllocatedFeatures.Where(feature => feature.FeatureName == featureName).ToList();
 			if (checkouts.Count == 0)
 			{
 				_dsAllocatedFeatures.AllocatedFeatures.AddAllocatedFeaturesRow(featureName);

@@ -64,16 +64,16 @@ namespace Common.GateKeeper
             {
                 // Reads and writes of both flags go through the same _mReaderWriterLock, held for
                 // the scope of the using block.
-                using (var rlock = new ReaderWriterLockManager(_mReaderWriterLock,
-                                                               ReaderWriterLockManager.LockType.Read))
+                using (new ReaderWriterLockManager(_mReaderWriterLock,
+                                                    ReaderWriterLockManager.LockType.Read))
                 {
                     return _mDoPolling;
                 }
             }
             set
             {
-                using (var rlock = new ReaderWriterLockManager(_mReaderWriterLock,
-                                                               ReaderWriterLockManager.LockType.Write))
+                using (new ReaderWriterLockManager(_mReaderWriterLock,
+                                                    ReaderWriterLockManager.LockType.Write))
                 {
                     _mDoPolling = value;
                 }
@@ -86,16 +86,16 @@ namespace Common.GateKeeper
         {
             get
             {
-                using (var rlock = new ReaderWriterLockManager(_mReaderWriterLock,
-                                                               ReaderWriterLockManager.LockType.Read))
+                using (new ReaderWriterLockManager(_mReaderWriterLock,
+                                                    ReaderWriterLockManager.LockType.Read))
                 {
                     return _mBusy;
                 }
             }
             set
             {
-                using (var rlock = new ReaderWriterLockManager(_mReaderWriterLock,
-                                                               ReaderWriterLockManager.LockType.Write))
+                using (new ReaderWriterLockManager(_mReaderWriterLock,
+                                                    ReaderWriterLockManager.LockType.Write))
                 {
                     _mBusy = value;
                 }
