@@ -20,7 +20,7 @@ namespace Common.GateKeeper
         /// recent InitializeJobHandle call. Any other member used before that call fails on a null
         /// reference.
         /// </summary>
-        private static ILmgrInterface ILmgr;
+        private static ILmgrInterface lmgr;
         /// <summary>
         /// Starts at LM_RESTRICTIVE. The value is stored and validated here, but no native call in
         /// this class reads it.
@@ -30,7 +30,7 @@ namespace Common.GateKeeper
         /// Holds the license location as passed to new_job, after any "@" prefix is added.
         /// CheckOutLicense relies on it being non-empty.
         /// </summary>
-        private string tempPath = string.Empty;
+        private string licensePath = string.Empty;
         /// <summary>
         /// Initializes the job handle.Specify the Policy
         /// and use that appropriately.
@@ -41,20 +41,20 @@ namespace Common.GateKeeper
             //clear the license search path cache that may be preserved in the registry so  possibly the wrong license path info from the previous session
             ClearMacroVisionCashe();
 
-            ILmgr = new FLEX_Communicator();
-            tempPath = licenseHostOrPath;
+            lmgr = new FLEX_Communicator();
+            licensePath = licenseHostOrPath;
 
             // A floating license names a server, which must carry a leading "@"; for example
             // "27000@srv" becomes "@27000@srv". Empty values and values that already start with
             // "@" are left unchanged.
-            if (licType == Enums.ENLicenseType.Floating && tempPath.Length > 0 && !tempPath.StartsWith("@")) {
-                tempPath = "@" + tempPath;
+            if (licType == Enums.ENLicenseType.Floating && licensePath.Length > 0 && !licensePath.StartsWith("@")) {
+                licensePath = "@" + licensePath;
             }
 
             IntPtr retVal;
             // The return value of new_job is discarded, and only the out handle is returned. A
             // zero handle fails the JobHandleIsValid checks later on.
-            ILmgr.NewJob(out retVal, tempPath);
+            lmgr.NewJob(out retVal, licensePath);
             return retVal;
         }
         /// <summary>
@@ -65,7 +65,7 @@ namespace Common.GateKeeper
             // A zero handle is skipped, so releasing a handle that never initialized does not
             // throw.
             if (flexJobHandle != IntPtr.Zero)
-                ILmgr.ReleaseJobHandle(flexJobHandle);
+                lmgr.ReleaseJobHandle(flexJobHandle);
         }
 
 
@@ -114,16 +114,16 @@ namespace Common.GateKeeper
             int returnCode = LM_ERROR_NO_SUCH_FEATURE;
 
 
-            if (tempPath != string.Empty)
+            if (licensePath != string.Empty)
             {
                 // temp fix for node lock (continue for unity), it crashes on macos environment for some reason
                 bool nodeLockWorkAround = false;
                 // For a node-locked license given as a directory, checkout is attempted only if
                 // some .lic file in it contains the feature name followed by " BIOPHARM". The
                 // first matching file stops the scan.
-                if (Directory.Exists(tempPath))
+                if (Directory.Exists(licensePath))
                 {
-                    DirectoryInfo di = new DirectoryInfo(tempPath);
+                    DirectoryInfo di = new DirectoryInfo(licensePath);
                     foreach (FileInfo FoundFile in di.GetFiles("*.lic"))
                     {
                         using (StreamReader sr = FoundFile.OpenText())
@@ -146,13 +146,13 @@ namespace Common.GateKeeper
                     {
 						// Uses LM_CO_NOWAIT, so the call returns at once with a code instead of
 						// waiting for a free license.
-						returnCode = ILmgr.CheckoutFeature(flexJobHandle, featureName, featureVersion, howMany, FLEX_Communicator.LM_CO_NOWAIT);     
+						returnCode = lmgr.CheckoutFeature(flexJobHandle, featureName, featureVersion, howMany, FLEX_Communicator.LM_CO_NOWAIT);     
 						// Only "cannot find license file" triggers the second attempt, and its
 						// result replaces the first.
 						if (returnCode == LM_ERROR_CANT_FIND_LICENSE_FILE)
                             //A possible issue with Flexlm,might have to checkit at some stage,try checking out twice,
                             //this abates the errors.
-                            returnCode = ILmgr.CheckoutFeature(flexJobHandle, featureName, featureVersion, howMany, FLEX_Communicator.LM_CO_NOWAIT);
+                            returnCode = lmgr.CheckoutFeature(flexJobHandle, featureName, featureVersion, howMany, FLEX_Communicator.LM_CO_NOWAIT);
 					}
 					catch (Exception ex)
 					{
@@ -190,10 +190,10 @@ namespace Common.GateKeeper
             {
                 // One retry is made on a zero pointer. If the retry also returns zero, that zero
                 // is returned.
-                IntPtr userListPtr = ILmgr.GetUserList(flexJobHandle, featureName);
+                IntPtr userListPtr = lmgr.GetUserList(flexJobHandle, featureName);
                 //Getting the userlistpointer was somehow erraticaly ,try again when fails.
                 if (userListPtr == IntPtr.Zero)
-                    userListPtr = ILmgr.GetUserList(flexJobHandle, featureName);
+                    userListPtr = lmgr.GetUserList(flexJobHandle, featureName);
 
                 return userListPtr;
             }
@@ -211,7 +211,7 @@ namespace Common.GateKeeper
             // Guarding against zero lets loops end cleanly instead of passing a null list to
             // native code.
             if (userList != IntPtr.Zero)
-                return ILmgr.NextUser(userList);
+                return lmgr.NextUser(userList);
             else
                 return IntPtr.Zero;
         }
@@ -231,7 +231,7 @@ namespace Common.GateKeeper
         private static string GetUserName(IntPtr user)
         {
             // Returns null if the native call gives a zero pointer.
-            return System.Runtime.InteropServices.Marshal.PtrToStringAnsi(ILmgr.GetUserName(user));
+            return System.Runtime.InteropServices.Marshal.PtrToStringAnsi(lmgr.GetUserName(user));
         }
 
         /// <summary>
@@ -239,7 +239,7 @@ namespace Common.GateKeeper
         /// </summary>
         public static string GetHostName(IntPtr user)
         {
-            return System.Runtime.InteropServices.Marshal.PtrToStringAnsi(ILmgr.GetHostName(user));
+            return System.Runtime.InteropServices.Marshal.PtrToStringAnsi(lmgr.GetHostName(user));
         }
 
         /// <summary>
@@ -247,7 +247,7 @@ namespace Common.GateKeeper
         /// </summary>
         private int GetNumberOfCheckoutLicenses(System.IntPtr user)
         {
-            return ILmgr.GetNumberOfCheckoutLicenses(user);
+            return lmgr.GetNumberOfCheckoutLicenses(user);
         }
 
         /// <summary>
@@ -321,7 +321,7 @@ namespace Common.GateKeeper
         {
             // No handle check is made here. A zero result is turned into
             // LicenseSourceUnavailableException by GetFeatureList.
-            return ILmgr.GetFeatureList(jobHandle);
+            return lmgr.GetFeatureList(jobHandle);
         }
         /// <summary>
         /// A zero array gives null, and GetFeatureList treats null as the end of the list.
@@ -329,7 +329,7 @@ namespace Common.GateKeeper
         private string GetFeature(IntPtr featureArray, int index)
         {
             if (featureArray != IntPtr.Zero)
-                return System.Runtime.InteropServices.Marshal.PtrToStringAnsi(ILmgr.GetFeature(featureArray, index));
+                return System.Runtime.InteropServices.Marshal.PtrToStringAnsi(lmgr.GetFeature(featureArray, index));
             else
                 return null;
         }
@@ -414,7 +414,7 @@ namespace Common.GateKeeper
             {
                 try
                 {
-                    ILmgr.CheckinFeature(flexJobHandle, featureName, keep ? 1 : 0);
+                    lmgr.CheckinFeature(flexJobHandle, featureName, keep ? 1 : 0);
                 }
                 catch (System.Exception e)
                 {
@@ -449,7 +449,7 @@ namespace Common.GateKeeper
                 {
                     // The first call that does not throw decides the result; only exceptions cause
                     // another try. There is no delay between tries.
-                    return ILmgr.Heartbeat(flexJobHandle, ref reconnects, 0) == LM_HEARTBEAT_GOOD;
+                    return lmgr.Heartbeat(flexJobHandle, ref reconnects, 0) == LM_HEARTBEAT_GOOD;
                 }
                 catch (System.Exception)
                 {
@@ -462,7 +462,7 @@ namespace Common.GateKeeper
         }
 
         /// <summary>
-        /// Cache for FeatureExistsInFeatureList. It is per instance, unlike ILmgr, which is static.
+        /// Cache for FeatureExistsInFeatureList. It is per instance, unlike lmgr, which is static.
         /// </summary>
         private List<string> Features { get; } = new List<string>();
 
@@ -615,7 +615,7 @@ namespace Common.GateKeeper
             // Starts at zero. If the native call fails without writing them back, the result reads
             // as a counted feature with no licenses.
             int total = 0, inUse = 0, overdraft = 0;
-            ILmgr.GetFeatureInfo(jobHandle, feature, version, ref total, ref inUse, ref overdraft);
+            lmgr.GetFeatureInfo(jobHandle, feature, version, ref total, ref inUse, ref overdraft);
             return new FeatureUsage(total, inUse, overdraft);
         }
 
@@ -624,7 +624,7 @@ namespace Common.GateKeeper
             // Calls GetFeatureList, so an unreachable server throws before any check-in.
             foreach (string featureName in GetFeatureList(job))
             {
-                int returnCode = ILmgr.CheckinAllFeaturesOnHost(job, featureName, user, host, display);
+                int returnCode = lmgr.CheckinAllFeaturesOnHost(job, featureName, user, host, display);
                 // Features the server does not support are skipped. Any other non-zero code stops
                 // the loop, leaving the remaining features untouched.
                 if ((returnCode != 0) && (returnCode != LM_ERROR_FEATURE_NOT_SUPPORTED_BY_SERVER))
