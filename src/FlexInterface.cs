@@ -39,7 +39,7 @@ namespace Common.GateKeeper
         public IntPtr InitializeJobHandle(string licenseHostOrPath, Enums.ENLicenseType licType)
         {
             //clear the license search path cache that may be preserved in the registry so  possibly the wrong license path info from the previous session
-            ClearMacroVisionCashe();
+            ClearMacroVisionCache();
 
             lmgr = new FLEX_Communicator();
             licensePath = licenseHostOrPath;
@@ -141,7 +141,7 @@ namespace Common.GateKeeper
                 if (nodeLockWorkAround || licType == Enums.ENLicenseType.Floating)
                 {
                     if (clearCache == true)
-                    	ClearMacroVisionCashe();	// Clear Macrovision license location cache
+                    	ClearMacroVisionCache();	// Clear Macrovision license location cache
 					try
                     {
 						// Uses LM_CO_NOWAIT, so the call returns at once with a code instead of
@@ -184,7 +184,7 @@ namespace Common.GateKeeper
                 return IntPtr.Zero;
 
             if (clearCache == true)
-                ClearMacroVisionCashe();	// Clear Macrovision license location cache
+                ClearMacroVisionCache();	// Clear Macrovision license location cache
 
             try
             {
@@ -358,10 +358,10 @@ namespace Common.GateKeeper
         /// <summary>
         /// Both hives are cleared: the current user first, then the local machine.
         /// </summary>
-        private static void ClearMacroVisionCashe()
+        private static void ClearMacroVisionCache()
         {
-            ClearMacroVisionCashe(Microsoft.Win32.Registry.CurrentUser);
-            ClearMacroVisionCashe(Microsoft.Win32.Registry.LocalMachine);
+            ClearMacroVisionCache(Microsoft.Win32.Registry.CurrentUser);
+            ClearMacroVisionCache(Microsoft.Win32.Registry.LocalMachine);
         }
 
 
@@ -369,7 +369,7 @@ namespace Common.GateKeeper
         /// The key is opened once for reading. The values are deleted through a writable handle
         /// opened separately for each delete. Every handle is disposed.
         /// </summary>
-        private static void ClearMacroVisionCashe(Microsoft.Win32.RegistryKey hive)
+        private static void ClearMacroVisionCache(Microsoft.Win32.RegistryKey hive)
         {
             //Get all value names from key path "HKEY_CURRENT_USER\SOFTWARE\FLEXlm License Manager"
             using (Microsoft.Win32.RegistryKey software = hive.OpenSubKey("SOFTWARE"))
@@ -576,7 +576,7 @@ namespace Common.GateKeeper
                 case FlexInterface.LM_ERROR_FLEXLM_CLIENT_NEWER_THAN_SERVER: desc += "FLEXnet Licensing version of client newer than server"; break;
                 case FlexInterface.LM_ERROR_USER_BASED_LICENSE_HAS_NO_USERS_SPECIFIED: desc += "USER_BASED license has no specified users - see license server system log"; break;
                 case FlexInterface.LM_ERROR_LICENSE_SERVER_DOES_NOT_SUPPORT_REQUEST: desc += "License server system doesn’t support this request"; break;
-                case FlexInterface.LM_ERROR_CHECKOT_EXCEEDS_MAX_SPECIFIED_IN_OPTFILE: desc += "Checkout exceeds MAX specified in options file"; break;
+                case FlexInterface.LM_ERROR_CHECKOUT_EXCEEDS_MAX_SPECIFIED_IN_OPTFILE: desc += "Checkout exceeds MAX specified in options file"; break;
                 case FlexInterface.LM_ERROR_SYSTEM_CLOCK_SET_BACK_DETECTED: desc += "System clock has been set back"; break;
                 case FlexInterface.LM_ERROR_PLATFORM_NOT_AUTHORIZED_IN_LIC: desc += "This platform not authorized by license"; break;
                 case FlexInterface.LM_ERROR_CHECKOUT_COULD_NOT_BE_PERFORMED_DUE_TO_EXCEPTION: desc += "Checkout could not be performed since an exception was caught"; break;
@@ -748,7 +748,7 @@ namespace Common.GateKeeper
         const int LM_ERROR_FLEXLM_CLIENT_NEWER_THAN_SERVER = -83;
         const int LM_ERROR_USER_BASED_LICENSE_HAS_NO_USERS_SPECIFIED = -84;
         const int LM_ERROR_LICENSE_SERVER_DOES_NOT_SUPPORT_REQUEST = -85;
-        const int LM_ERROR_CHECKOT_EXCEEDS_MAX_SPECIFIED_IN_OPTFILE = -87;
+        const int LM_ERROR_CHECKOUT_EXCEEDS_MAX_SPECIFIED_IN_OPTFILE = -87;
         const int LM_ERROR_SYSTEM_CLOCK_SET_BACK_DETECTED = -88;
         const int LM_ERROR_PLATFORM_NOT_AUTHORIZED_IN_LIC = -89;
         const int LM_ERROR_CHECKOUT_COULD_NOT_BE_PERFORMED_DUE_TO_EXCEPTION = -90;
